@@ -120,8 +120,8 @@ namespace VALRELIO.Runtime.Diagnostics
         public static string BinDirectory
         {
             // Falls back to the AppDomain base directory when no web runtime bin path is
-            // available, as in a non-web host.
-            get { return HttpRuntime.BinDirectory ?? AppDomain.CurrentDomain.BaseDirectory; }
+            // available, as in a non-web host (where HttpRuntime.BinDirectory may throw).
+            get { return (HttpRuntime.AppDomainAppPath != null ? HttpRuntime.BinDirectory : null) ?? AppDomain.CurrentDomain.BaseDirectory; }
         }
 
         /// <summary>

@@ -100,7 +100,8 @@ namespace VALRELIO.Runtime.Diagnostics
         {
             Type httpReqType = typeof(HttpUtility);
             MethodInfo mInfo = httpReqType.GetMethod("FormatPlainTextAsHtml", BindingFlags.Static | BindingFlags.NonPublic, null, new Type[] { typeof(String) }, null);
-
+            // Mono's System.Web lacks the method: encode the text and keep its line breaks.
+            if (mInfo == null) return HttpUtility.HtmlEncode(s).Replace("\n", "<br />");
 
             return (String)mInfo.Invoke(null, new String[] { s });
         }
