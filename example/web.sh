@@ -28,6 +28,11 @@ http {
   server {
     listen 127.0.0.1:$port;
     root $root;
+    # The root page is served here, so that the restart's redirect does not reach the application
+    # while its domain unloads, which fastcgi-mono-server4 fails.
+    location = / {
+      try_files /index.html =404;
+    }
     location / {
       include /etc/nginx/fastcgi.conf;
       fastcgi_param PATH_INFO "";

@@ -25,8 +25,10 @@ namespace VALRELIO.Runtime.Diagnostics
 
             if (request.Form["act"] == "1")
             {
+                // The redirect is sent first: Mono's host unloads at once and would lose it.
+                response.Redirect(request.Url.GetLeftPart(UriPartial.Authority), false);
+                response.Flush();
                 HttpRuntime.UnloadAppDomain();
-                response.Redirect(request.Url.GetLeftPart(UriPartial.Authority));
                 return;
             }
 
