@@ -29,9 +29,13 @@ http {
     listen 127.0.0.1:$port;
     root $root;
     # The root page is served here, so that the restart's redirect does not reach the application
-    # while its domain unloads, which fastcgi-mono-server4 fails.
+    # while its domain unloads, which fastcgi-mono-server4 fails; nor does the browser's icon
+    # request, whose 404 would be the application's last error.
     location = / {
       try_files /index.html =404;
+    }
+    location = /favicon.ico {
+      return 204;
     }
     location / {
       include /etc/nginx/fastcgi.conf;
