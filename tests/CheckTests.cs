@@ -44,11 +44,12 @@ namespace VALRELIO.Runtime.Diagnostics.Tests
         }
 
         [Fact]
-        public void DllReference_ReportsAnAssemblyUnderBizWhoseReferenceIsMissing()
+        public void DllReference_ReportsAnAssemblyUnderBizWhoseReferenceIsMissing_BesideANativeDll()
         {
             string lib = Path.Combine(Folder("elsewhere"), "Lib.dll");
             Compile(lib, "public class Lib {}");
             Compile(Path.Combine(Folder("Biz"), "App.dll"), "public class App : Lib {}", references: new[] { lib });
+            Write("MZ not a managed assembly", "Biz", "Native.dll");
 
             Assert.Contains("App, Version=0.0.0.0, Culture=neutral, PublicKeyToken=null\tLib, Version=0.0.0.0, Culture=neutral, PublicKeyToken=null",
                 Rows("以下程序集存在引用错误，需要引用的程序集版本信息不正确，或者不存在:"));

@@ -49,10 +49,18 @@ namespace VALRELIO.Runtime.Diagnostics.Internal
                 List<string> refFiles = new List<string>();
                 IterateSelfAndSubDirectory(binDir, "*.dll", file =>
                 {
-                    // No try here: a dll that is not a managed assembly throws and aborts the
-                    // whole check.
-                    AssemblyName name = AssemblyName.GetAssemblyName(file);
-                    Assembly asm = Assembly.Load(name);
+                    AssemblyName name;
+                    Assembly asm;
+                    try
+                    {
+                        name = AssemblyName.GetAssemblyName(file);
+                        asm = Assembly.Load(name);
+                    }
+                    catch (BadImageFormatException)
+                    {
+                        // A dll that is not a managed assembly has no references to check.
+                        return;
+                    }
                     AssemblyName[] names = asm.GetReferencedAssemblies();
                     foreach (AssemblyName item in names)
                     {

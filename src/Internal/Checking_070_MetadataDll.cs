@@ -87,7 +87,10 @@ namespace VALRELIO.Runtime.Diagnostics.Internal
             XmlSerializer seri = new XmlSerializer(typeof(BusinessAssemblyInfo));
             // Deserializing a malformed resource throws, which the caller treats as not a business
             // assembly.
-            return (BusinessAssemblyInfo)seri.Deserialize(s);
+            using (s)
+            {
+                return (BusinessAssemblyInfo)seri.Deserialize(s);
+            }
         }
 
         public override int Priority
