@@ -70,8 +70,6 @@ namespace VALRELIO.Runtime.Diagnostics
         /// </summary>
         private static void RenderResult(TextWriter writer, DiagnositcResult result)
         {
-            DataTable data = result.Data;
-            int columns = data.Columns.Count;
             RenderReportHead(writer, result);
             RenderReportBody(writer, result);
             RenderReportTail(writer, result);
@@ -102,8 +100,6 @@ namespace VALRELIO.Runtime.Diagnostics
 
         private static void RenderReportHead(TextWriter writer, DiagnositcResult result)
         {
-            DataTable data = result.Data;
-            int columns = data.Columns.Count;
             writer.WriteLine(result.Title);
             writer.WriteLine();
         }

@@ -51,7 +51,7 @@ namespace VALRELIO.Runtime.Diagnostics.Internal
             if (fileFounded.Count > 0)
             {
                 // Assumes the result data is the table built by CreateDataTable.
-                var table = result.Data as DataTable;
+                var table = result.Data;
                 fileFounded.ForEach(file =>
                 {
                     table.Rows.Add(file);

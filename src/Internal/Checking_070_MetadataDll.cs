@@ -55,7 +55,7 @@ namespace VALRELIO.Runtime.Diagnostics.Internal
                 catch (Exception)
                 {
                 }
-                if ((object)info != null) { return null; }
+                if (info != null) { return null; }
  
                 return file;
             }).Where(f => f != null).ToList();
@@ -76,7 +76,7 @@ namespace VALRELIO.Runtime.Diagnostics.Internal
             Stream s = asm.GetManifestResourceStream("BusinessAssemblyInfo.xml");
             // Falls back to a case-insensitive match on a resource whose name ends in the file
             // name, which covers names prefixed with a namespace.
-            if ((object)s == null)
+            if (s == null)
             {
                 string[] names = asm.GetManifestResourceNames();
                 string resName = names.FirstOrDefault(resName0 => resName0.EndsWith("BusinessAssemblyInfo.xml", StringComparison.OrdinalIgnoreCase) || string.Compare(resName0, "BusinessAssemblyInfo.xml", true) == 0);

@@ -33,10 +33,9 @@ namespace VALRELIO.Runtime.Diagnostics.Internal
             string directory = Path.Combine(bizDir, "Assembly", "System");
             string[] files = Directory.GetFiles(directory, "*.dll");
             List<string> fileNameList =  files.Select(file => {
-                string name = Path.GetFileName(file);
                 // Example: Sales.Biz.dll and Sales.Metadata.dll both map to "sales" and pair up; a
                 // name with neither suffix stands alone and is always reported.
-                name = Path.GetFileNameWithoutExtension(file).ToLower();
+                string name = Path.GetFileNameWithoutExtension(file).ToLower();
                 // The last ".biz" is checked first, so a name containing both suffixes is cut at
                 // ".biz".
                 int index = name.LastIndexOf(".biz", StringComparison.CurrentCultureIgnoreCase);
