@@ -75,17 +75,17 @@ namespace VALRELIO.Runtime.Diagnostics.Internal
 
             var bizConfig = Path.Combine(EnvironmentContext.BizConfigDirectory, "biz.config");
 
-            var metaData = typeof(VALRELIOConfiguration).GetMethod("InitSectionConfiguration", BindingFlags.NonPublic | BindingFlags.Instance);
-            metaData.Invoke(config, new object[] { sectionConfig });
+            var initMethod = typeof(VALRELIOConfiguration).GetMethod("InitSectionConfiguration", BindingFlags.NonPublic | BindingFlags.Instance);
+            initMethod.Invoke(config, new object[] { sectionConfig });
             
             if (valrelioConfig != null && Path.IsPathRooted(valrelioConfig))
             {
-                metaData = typeof(VALRELIOConfiguration).GetMethod("InitVALRELIOConfiguration", BindingFlags.NonPublic | BindingFlags.Instance);
-                metaData.Invoke(config, new object[] { valrelioConfig });
+                initMethod = typeof(VALRELIOConfiguration).GetMethod("InitVALRELIOConfiguration", BindingFlags.NonPublic | BindingFlags.Instance);
+                initMethod.Invoke(config, new object[] { valrelioConfig });
             }
 
-            metaData = typeof(VALRELIOConfiguration).GetMethod("InitConfiguration", BindingFlags.NonPublic | BindingFlags.Instance);
-            metaData.Invoke(config, new object[] { bizConfig });
+            initMethod = typeof(VALRELIOConfiguration).GetMethod("InitConfiguration", BindingFlags.NonPublic | BindingFlags.Instance);
+            initMethod.Invoke(config, new object[] { bizConfig });
             return config;
         }
 
