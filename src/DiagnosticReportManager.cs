@@ -23,7 +23,7 @@ namespace VALRELIO.Runtime.Diagnostics
                 // here.
                 instruments.Add((IDiagnosticInstrument)Activator.CreateInstance(type));
             }
-			// Lower Priority runs and prints first; the checks use 30, 40, 50, 70, 80, 90.
+			// Lower Priority runs and prints first; the checks use 10 to 100.
 			// Subtraction is fine for these small values but would overflow for extremes.
 			instruments.Sort((x, y) => x.Priority - y.Priority);
 			List<DiagnositcResult> results = new List<DiagnositcResult>();

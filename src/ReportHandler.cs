@@ -7,7 +7,6 @@ using System.Web.Hosting;
 
 namespace VALRELIO.Runtime.Diagnostics
 {
-    using System;
     using System.Resources;
 
     
