@@ -255,21 +255,21 @@ namespace VALRELIO.Runtime.Diagnostics.Internal
                 {
                     try
                     {
-                        ServiceManager.QUERY_SERVICE_CONFIG tmpQscObj = mngr.GetLocalServiceAttribute(serviceName);
-                        ServiceManager.SERVICE_STATUS_PROCESS tmpstatus = mngr.QueryServiceStatus(serviceName);
+                        ServiceManager.QUERY_SERVICE_CONFIG serviceConfig = mngr.GetLocalServiceAttribute(serviceName);
+                        ServiceManager.SERVICE_STATUS_PROCESS serviceStatus = mngr.QueryServiceStatus(serviceName);
                         
-                        var start = (System.ServiceProcess.ServiceStartMode)tmpQscObj.dwStartType;
-                        var status = (System.ServiceProcess.ServiceControllerStatus)tmpstatus.dwCurrentState;
+                        var start = (System.ServiceProcess.ServiceStartMode)serviceConfig.dwStartType;
+                        var status = (System.ServiceProcess.ServiceControllerStatus)serviceStatus.dwCurrentState;
 
                         switch (start)
                         {
                             case System.ServiceProcess.ServiceStartMode.Disabled:
-                                list.Add(Tuple.Create(serviceName, tmpQscObj.lpDisplayName, "服务被禁用，此服务为GTP平台必须的服务，请在服务管理器中把【启动类型】设置为【自动启动】，并将服务状态设置为【启动】"));
+                                list.Add(Tuple.Create(serviceName, serviceConfig.lpDisplayName, "服务被禁用，此服务为GTP平台必须的服务，请在服务管理器中把【启动类型】设置为【自动启动】，并将服务状态设置为【启动】"));
                                 break;
                             case System.ServiceProcess.ServiceStartMode.Manual:
                                 if (serviceName == "MSDTC")
                                 {
-                                    list.Add(Tuple.Create(serviceName, tmpQscObj.lpDisplayName, "分布式协调器服务启动状态应设置为【自动启动】，否则会导致所有需要启用分布式事务的地方全部执行失败"));
+                                    list.Add(Tuple.Create(serviceName, serviceConfig.lpDisplayName, "分布式协调器服务启动状态应设置为【自动启动】，否则会导致所有需要启用分布式事务的地方全部执行失败"));
                                 }
                                 break;
                         }
@@ -277,7 +277,7 @@ namespace VALRELIO.Runtime.Diagnostics.Internal
                         switch (status)
                         {
                             case System.ServiceProcess.ServiceControllerStatus.Stopped:
-                                list.Add(Tuple.Create(serviceName, tmpQscObj.lpDisplayName, "服务当前状态为【停止】，请确保平台启动时本服务处于【启动】状态"));
+                                list.Add(Tuple.Create(serviceName, serviceConfig.lpDisplayName, "服务当前状态为【停止】，请确保平台启动时本服务处于【启动】状态"));
                                 break;
                         }
                     }
